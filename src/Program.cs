@@ -117,7 +117,7 @@ internal static class Program
         }
 
         var session = ConsoleSessionState.Read();
-        if (session.Phase == SessionPhase.None)
+        if (session.Phase == SessionPhase.NoConsole)
         {
             Console.WriteLine("There is no console session to check right now.");
             return 1;
