@@ -62,9 +62,13 @@ internal static class ServiceInstaller
         }
         else
         {
-            // Refreshing an existing service ignores sc's result, so a failed config still reports
-            // that the settings were refreshed.
-            Sc("config", ServiceName, "binPath=", "\"" + executable + "\" --service", "start=", "auto", "obj=", "LocalSystem");
+            var configured = Sc("config", ServiceName, "binPath=", "\"" + executable + "\" --service", "start=", "auto", "obj=", "LocalSystem");
+            if (configured != 0)
+            {
+                Report($"Could not refresh the service (sc config returned {configured}). Run this as an administrator.");
+                return configured;
+            }
+
             Report($"The service \"{DisplayName}\" was already installed; its settings were refreshed.");
         }
 

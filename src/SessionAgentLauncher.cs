@@ -92,8 +92,8 @@ internal sealed class SessionAgent : IDisposable
 /// </summary>
 internal static class SessionAgentLauncher
 {
-    // A null discretionary list: anybody may open the event.
-    private const string NullDaclSecurityDescriptor = "D:NO_ACCESS_CONTROL";
+    // Only LocalSystem and the session user, whose SID fills the gap, may open the event.
+    private const string SessionUserSecurityDescriptor = "D:(A;;GA;;;SY)(A;;GA;;;{0})";
 
     private const string PrivilegeTcb = "SeTcbPrivilege";
 
@@ -135,8 +135,8 @@ internal static class SessionAgentLauncher
             $"--zalnono-service-session-state={session.PhaseName}" +
             (config.AgentArguments.Length > 0 ? " " + config.AgentArguments : "");
 
-        // An agent running as the console user has to open the event by name itself, so there it is open to anybody.
-        var stopEvent = CreateStopEvent(stopEventName, !session.IsSecureDesktop, log);
+        // An agent running as the console user has to open the event by name itself, so there it is open to that user.
+        var stopEvent = CreateStopEvent(stopEventName, session.SessionId, !session.IsSecureDesktop, log);
 
         // Start it in its own directory rather than Windows' system directory.
         var workingDirectory = Path.GetDirectoryName(config.AppPath);
@@ -162,7 +162,7 @@ internal static class SessionAgentLauncher
     /// </summary>
     private static string DesktopArgument(string desktop) => desktop.Contains('\\') ? desktop[(desktop.LastIndexOf('\\') + 1)..] : desktop;
 
-    private static nint CreateStopEvent(string name, bool openToEveryone, Action<string> log)
+    private static nint CreateStopEvent(string name, uint sessionId, bool openToSessionUser, Action<string> log)
     {
         var handleSecurityAttributes = new NativeMethods.SECURITY_ATTRIBUTES
         {
@@ -171,15 +171,22 @@ internal static class SessionAgentLauncher
             bInheritHandle = 0
         };
 
-        // Without a descriptor the event gets the service's default rules; with the null one anybody may open it.
+        // Without a descriptor the event gets the service's default rules; with the session user's one that user may open it.
         var securityDescriptorPointer = nint.Zero;
         try
         {
-            if (openToEveryone)
+            if (openToSessionUser)
             {
+                string? userSid = null;
+                if (NativeMethods.WTSQueryUserToken(sessionId, out var userToken))
+                {
+                    using (var user = new WindowsIdentity(userToken)) userSid = user.User?.Value;
+                    NativeMethods.CloseHandle(userToken);
+                }
+
                 // Revision 1 is the only revision the conversion accepts. If it fails, the event
                 // is still created, but with the default rules.
-                if (NativeMethods.ConvertStringSecurityDescriptorToSecurityDescriptorW(NullDaclSecurityDescriptor, 1, out securityDescriptorPointer, nint.Zero))
+                if (userSid is not null && NativeMethods.ConvertStringSecurityDescriptorToSecurityDescriptorW(string.Format(SessionUserSecurityDescriptor, userSid), 1, out securityDescriptorPointer, nint.Zero))
                 {
                     handleSecurityAttributes.lpSecurityDescriptor = securityDescriptorPointer;
                 }
