@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using static ZalnoNo.HostService.NativeMethods;
 
 namespace ZalnoNo.HostService;
 
