@@ -72,7 +72,7 @@ internal static class ServiceInstaller
             Report($"The service \"{DisplayName}\" was already installed; its settings were refreshed.");
         }
 
-        Sc("description", ServiceName, "Keeps ZalnoNo reachable before anybody signs in, and puts it back on the sign-in and lock screens when Windows switches to them.");
+        Sc("description", ServiceName, SelriToService.Description);
         // Restarts after 5 s, then 15 s, then 60 s, and the failure count resets after 86400 s
         // (one day) without a crash.
         Sc("failure", ServiceName, "reset=", "86400", "actions=", "restart/5000/restart/15000/restart/60000");
