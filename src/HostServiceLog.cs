@@ -9,7 +9,7 @@ internal static class HostServiceLog
     /// </summary>
     private const long MaximumBytes = 512 * 1024;
 
-    /// <summary>Off in the service, where stdout is nowhere; on in <c>run</c>, where it is the console.</summary>
+    /// <summary>Off in the service, where stdout is nowhere; on in <c>--run-console</c>, where it is the console.</summary>
     internal static bool AlsoToConsole { get; set; }
 
     internal static void Write(string message)
