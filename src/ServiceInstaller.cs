@@ -12,9 +12,9 @@ using System.ServiceProcess;
 /// </remarks>
 internal static class ServiceInstaller
 {
-    private const string ServiceName = "SelriTo";
+    private const string ServiceName = SelriToService.ServiceName_;
 
-    private const string DisplayName = "ZalnoNo Host";
+    private const string DisplayName = SelriToService.DisplayName;
 
     /// <summary>
     /// The exit code sc start returns when the service is already running, which Install treats as
